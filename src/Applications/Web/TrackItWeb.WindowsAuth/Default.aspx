@@ -1,0 +1,2 @@
+<%@ Page Inherits="TrackIt.Application.Web.TrackItWeb.WindowsAuth._Default" Language="C#" %>
+<html><body></body></html>

@@ -1,0 +1,1 @@
+<%@ Application Inherits="TrackIt.Application.Web.TrackItWeb.WindowsAuth.Global" Language="C#" %>
