@@ -82,7 +82,7 @@ namespace TrackIt.Application.Web.TrackItWeb.WindowsAuth
                 {
                     if (Request.QueryString[key] != string.Empty)
                     {
-                        if ((builder.Length > 2))
+                        if (builder.Length > 2)
                             builder.Append("&");
 
                         builder.AppendFormat(
